@@ -35,6 +35,12 @@ public sealed class RuleTests : IDisposable
         Unit unit = host.Enter(1, 10f);
         Assert.True(host.Run(unit, 10.04f).Control);
         Assert.False(host.Run(unit, 10.06f).Control);
+        host.Reset();
+        host.Delay = 0.02f;
+        Unit split = host.Enter(5, 20f);
+        host.Run(split, 20f, move: true);
+        Assert.False(host.Run(split, 20.04f).AiMove);
+        Assert.True(host.Run(split, 20.06f).AiMove);
     }
 
     [Fact]
