@@ -477,25 +477,26 @@ namespace Obvotor.TABS.PossessionModes
             /// ConditionalEvent callbacks therefore never record an already-cleared false as the
             /// value to restore.
             /// </summary>
-            internal static void BeginAiSkillDecision(ConditionalEvent conditionalEvent)
+            internal static bool BeginAiSkillDecision(ConditionalEvent conditionalEvent)
             {
                 if (!AiCanSkill || GeneralInput == null || !IsCurrentConditionalEvent(conditionalEvent))
-                    return;
+                    return false;
                 if (aiSkillDecisionDepth == 0 && GeneralInput.hasControl)
                 {
                     GeneralInput.hasControl = false;
                     aiSkillRestoreControl = true;
                 }
                 aiSkillDecisionDepth++;
+                return true;
             }
 
             /// <summary>
-            /// With the depth already at zero this does nothing. That covers the case where Begin
-            /// returned early for another unit's event, or for a mode without AI abilities.
+            /// Does nothing when its own Begin returned early, for another unit's event or for a
+            /// mode without AI abilities, or with the depth already at zero after Clear.
             /// </summary>
-            internal static void EndAiSkillDecision()
+            internal static void EndAiSkillDecision(bool began)
             {
-                if (aiSkillDecisionDepth == 0)
+                if (!began || aiSkillDecisionDepth == 0)
                     return;
                 aiSkillDecisionDepth--;
                 if (aiSkillDecisionDepth == 0)
@@ -714,36 +715,36 @@ namespace Obvotor.TABS.PossessionModes
         [HarmonyPatch(typeof(ConditionalEvent), "Update")]
         private static class Patch_ConditionalEvent_Update
         {
-            private static void Prefix(ConditionalEvent __instance) { State.BeginAiSkillDecision(__instance); }
-            private static void Postfix() { State.EndAiSkillDecision(); }
+            private static void Prefix(ConditionalEvent __instance, out bool __state) { __state = State.BeginAiSkillDecision(__instance); }
+            private static void Postfix(bool __state) { State.EndAiSkillDecision(__state); }
         }
 
         [HarmonyPatch(typeof(ConditionalEvent), "OnUnitAttacked")]
         private static class Patch_ConditionalEvent_OnUnitAttacked
         {
-            private static void Prefix(ConditionalEvent __instance) { State.BeginAiSkillDecision(__instance); }
-            private static void Postfix() { State.EndAiSkillDecision(); }
+            private static void Prefix(ConditionalEvent __instance, out bool __state) { __state = State.BeginAiSkillDecision(__instance); }
+            private static void Postfix(bool __state) { State.EndAiSkillDecision(__state); }
         }
 
         [HarmonyPatch(typeof(ConditionalEvent), "OnUnitDamaged")]
         private static class Patch_ConditionalEvent_OnUnitDamaged
         {
-            private static void Prefix(ConditionalEvent __instance) { State.BeginAiSkillDecision(__instance); }
-            private static void Postfix() { State.EndAiSkillDecision(); }
+            private static void Prefix(ConditionalEvent __instance, out bool __state) { __state = State.BeginAiSkillDecision(__instance); }
+            private static void Postfix(bool __state) { State.EndAiSkillDecision(__state); }
         }
 
         [HarmonyPatch(typeof(ConditionalEvent), "OnDealDamage")]
         private static class Patch_ConditionalEvent_OnDealDamage
         {
-            private static void Prefix(ConditionalEvent __instance) { State.BeginAiSkillDecision(__instance); }
-            private static void Postfix() { State.EndAiSkillDecision(); }
+            private static void Prefix(ConditionalEvent __instance, out bool __state) { __state = State.BeginAiSkillDecision(__instance); }
+            private static void Postfix(bool __state) { State.EndAiSkillDecision(__state); }
         }
 
         [HarmonyPatch(typeof(ConditionalEvent), "OnUnitAttack")]
         private static class Patch_ConditionalEvent_OnUnitAttack
         {
-            private static void Prefix(ConditionalEvent __instance) { State.BeginAiSkillDecision(__instance); }
-            private static void Postfix() { State.EndAiSkillDecision(); }
+            private static void Prefix(ConditionalEvent __instance, out bool __state) { __state = State.BeginAiSkillDecision(__instance); }
+            private static void Postfix(bool __state) { State.EndAiSkillDecision(__state); }
         }
 
         [HarmonyPatch(typeof(ConditionalEvent), "CheckConditionsUpdate")]

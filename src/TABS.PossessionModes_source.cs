@@ -866,14 +866,14 @@ namespace Obvotor.TABS.PossessionModes
         [HarmonyPatch(typeof(ConditionalEvent), "Update")]
         private static class Patch_ConditionalEvent_Update
         {
-            private static void Prefix(ConditionalEvent __instance)
+            private static void Prefix(ConditionalEvent __instance, out bool __state)
             {
-                State.BeginAiSkillDecision(__instance);
+                __state = State.BeginAiSkillDecision(__instance);
             }
 
-            private static void Postfix()
+            private static void Postfix(bool __state)
             {
-                State.EndAiSkillDecision();
+                State.EndAiSkillDecision(__state);
             }
         }
 
@@ -883,14 +883,14 @@ namespace Obvotor.TABS.PossessionModes
         [HarmonyPatch(typeof(ConditionalEvent), "OnUnitAttacked")]
         private static class Patch_ConditionalEvent_OnUnitAttacked
         {
-            private static void Prefix(ConditionalEvent __instance)
+            private static void Prefix(ConditionalEvent __instance, out bool __state)
             {
-                State.BeginAiSkillDecision(__instance);
+                __state = State.BeginAiSkillDecision(__instance);
             }
 
-            private static void Postfix()
+            private static void Postfix(bool __state)
             {
-                State.EndAiSkillDecision();
+                State.EndAiSkillDecision(__state);
             }
         }
 
@@ -900,14 +900,14 @@ namespace Obvotor.TABS.PossessionModes
         [HarmonyPatch(typeof(ConditionalEvent), "OnUnitDamaged")]
         private static class Patch_ConditionalEvent_OnUnitDamaged
         {
-            private static void Prefix(ConditionalEvent __instance)
+            private static void Prefix(ConditionalEvent __instance, out bool __state)
             {
-                State.BeginAiSkillDecision(__instance);
+                __state = State.BeginAiSkillDecision(__instance);
             }
 
-            private static void Postfix()
+            private static void Postfix(bool __state)
             {
-                State.EndAiSkillDecision();
+                State.EndAiSkillDecision(__state);
             }
         }
 
@@ -917,14 +917,14 @@ namespace Obvotor.TABS.PossessionModes
         [HarmonyPatch(typeof(ConditionalEvent), "OnDealDamage")]
         private static class Patch_ConditionalEvent_OnDealDamage
         {
-            private static void Prefix(ConditionalEvent __instance)
+            private static void Prefix(ConditionalEvent __instance, out bool __state)
             {
-                State.BeginAiSkillDecision(__instance);
+                __state = State.BeginAiSkillDecision(__instance);
             }
 
-            private static void Postfix()
+            private static void Postfix(bool __state)
             {
-                State.EndAiSkillDecision();
+                State.EndAiSkillDecision(__state);
             }
         }
 
@@ -934,14 +934,14 @@ namespace Obvotor.TABS.PossessionModes
         [HarmonyPatch(typeof(ConditionalEvent), "OnUnitAttack")]
         private static class Patch_ConditionalEvent_OnUnitAttack
         {
-            private static void Prefix(ConditionalEvent __instance)
+            private static void Prefix(ConditionalEvent __instance, out bool __state)
             {
-                State.BeginAiSkillDecision(__instance);
+                __state = State.BeginAiSkillDecision(__instance);
             }
 
-            private static void Postfix()
+            private static void Postfix(bool __state)
             {
-                State.EndAiSkillDecision();
+                State.EndAiSkillDecision(__state);
             }
         }
 
@@ -1298,11 +1298,11 @@ namespace Obvotor.TABS.PossessionModes
             /// Brackets only the possessed unit's events, and only when the AI owns skills. Other
             /// calls leave the depth unchanged.
             /// </summary>
-            internal static void BeginAiSkillDecision(ConditionalEvent conditionalEvent)
+            internal static bool BeginAiSkillDecision(ConditionalEvent conditionalEvent)
             {
                 if (!AiCanSkill || GeneralInput == null || !IsCurrentConditionalEvent(conditionalEvent))
                 {
-                    return;
+                    return false;
                 }
 
                 // Example: Update at depth 0 turns hasControl off, and a nested OnUnitAttacked
@@ -1314,13 +1314,14 @@ namespace Obvotor.TABS.PossessionModes
                     aiSkillRestoreControl = true;
                 }
                 aiSkillDecisionDepth++;
+                return true;
             }
 
-            internal static void EndAiSkillDecision()
+            internal static void EndAiSkillDecision(bool began)
             {
-                // Ignores Ends whose Begin returned early, because every postfix calls this
-                // unconditionally.
-                if (aiSkillDecisionDepth == 0)
+                // Ignores Ends whose own Begin returned early, so another unit's event nested
+                // inside one of ours cannot end our bracket, and Ends after Clear.
+                if (!began || aiSkillDecisionDepth == 0)
                 {
                     return;
                 }
