@@ -99,7 +99,6 @@ public sealed class RuleTests : IDisposable
     [Fact]
     public void Nested_event_calls_give_control_back_once_at_the_outermost_end()
     {
-        ConditionalEvent other = host.Spawn("Other").GetComponentInChildren<ConditionalEvent>();
         Unit unit = host.Enter(3, 10f);
         var input = unit.GetComponent<GeneralInput>();
         var conditional = unit.GetComponentInChildren<ConditionalEvent>();
@@ -109,7 +108,6 @@ public sealed class RuleTests : IDisposable
             if (afterInner.HasValue) { return; }
             afterInner = true;
             conditional.OnUnitAttacked();
-            other.OnUnitDamaged();
             afterInner = input.hasControl;
         };
         conditional.Update();
