@@ -70,7 +70,7 @@ namespace Obvotor.TABS.PossessionModes
             /// Set only after a search finds the prefab, so a failed search is tried again on the
             /// next EnsurePrefab call.
             /// </summary>
-            internal bool Searched;
+            internal bool Found;
             /// <summary>
             /// Limits the grant log line to the first unit that receives this ability.
             /// </summary>
@@ -272,7 +272,7 @@ namespace Obvotor.TABS.PossessionModes
         /// </summary>
         private static void EnsurePrefab(AbilityGrant grant)
         {
-            if (grant.Searched || grant.Prefab != null)
+            if (grant.Found || grant.Prefab != null)
             {
                 return;
             }
@@ -281,7 +281,7 @@ namespace Obvotor.TABS.PossessionModes
             {
                 return;
             }
-            grant.Searched = true;
+            grant.Found = true;
             // A prefab without a SpecialAbility component is still cached, but GrantAbility will
             // then return without instantiating it.
             if (grant.Prefab.GetComponent<Landfall.TABS.UnitEditor.SpecialAbility>() == null)
