@@ -272,7 +272,7 @@ namespace Obvotor.TABS.PossessionModes
             /// Config values below 0.05 s are raised to 0.05 s, so 0.01 becomes 0.05. A missing
             /// config entry gives the 0.1 s default.
             /// </summary>
-            private static float IdleDelay
+            internal static float IdleDelay
             {
                 get { return HybridIdleDelay == null ? 0.1f : Mathf.Max(0.05f, HybridIdleDelay.Value); }
             }
@@ -617,11 +617,9 @@ namespace Obvotor.TABS.PossessionModes
                     return;
                 }
                 if (State.HasPlayerInput(actions)) State.LastPlayerInputTime = Time.unscaledTime;
-                // Same clamp as IdleDelay; the two must stay in step.
-                float delay = HybridIdleDelay == null ? 0.1f : Mathf.Max(0.05f, HybridIdleDelay.Value);
                 // True while the last input lies within the delay. ApplyHybridControl runs only
                 // when this value changes, not every frame.
-                bool shouldControl = Time.unscaledTime - State.LastPlayerInputTime <= delay;
+                bool shouldControl = Time.unscaledTime - State.LastPlayerInputTime <= State.IdleDelay;
                 if (shouldControl != State.HybridControlActive) State.ApplyHybridControl(shouldControl);
                 // While the AI holds the unit, the attack buttons are disabled for this
                 // LateUpdate, and the postfix re-enables them.

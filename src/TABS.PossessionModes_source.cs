@@ -718,10 +718,8 @@ namespace Obvotor.TABS.PossessionModes
                     State.LastPlayerInputTime = Time.unscaledTime;
                 }
 
-                // Uses the same floor and fallback as State.IdleDelay, so a configured 0.02 acts
-                // as 0.05.
-                float idleDelay = HybridIdleDelay == null ? 0.1f : Mathf.Max(0.05f, HybridIdleDelay.Value);
-                bool playerControlsUnit = Time.unscaledTime - State.LastPlayerInputTime <= idleDelay;
+                // State.IdleDelay has a 0.05 floor, so a configured 0.02 acts as 0.05.
+                bool playerControlsUnit = Time.unscaledTime - State.LastPlayerInputTime <= State.IdleDelay;
                 // ApplyHybridControl runs only when control changes hands, not on every frame.
                 if (playerControlsUnit != State.HybridControlActive)
                 {
@@ -1027,7 +1025,7 @@ namespace Obvotor.TABS.PossessionModes
             /// </summary>
             private static bool aiSkillRestoreControl;
 
-            private static float IdleDelay
+            internal static float IdleDelay
             {
                 get
                 {
