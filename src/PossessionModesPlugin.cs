@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace Obvotor.TABS.PossessionModes
 {
-    [BepInPlugin("obvotor.tabs.possessionmodes", "TABS Possession Modes", "1.3.1")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public class PossessionModesPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "obvotor.tabs.possessionmodes";
